@@ -467,7 +467,8 @@ class Desktop : Form {
  /// <summary>
  /// The first close request is cancelled and turned into an orderly shutdown. The connector's input
  /// is closed and it gets 18 seconds on a worker thread before being killed. Setting finished lets
- /// the second Close pass through.
+ /// the second Close pass through; the form is enabled again first, as Mono ignores Close on a
+ /// disabled form.
  /// </summary>
  async void OnClose(object sender, FormClosingEventArgs e) {
   if (finished) return;
@@ -477,7 +478,7 @@ class Desktop : Form {
   if ((phase == "connected" || phase == "connecting") && MessageBox.Show(this, "Fechar encerra a conexão com a box. Deseja sair?", "MiveRex", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
   closing = true; poll.Stop(); Enabled = false; state.Text = "Encerrando conexão…";
   if (host != null) { try { host.StandardInput.Close(); await Task.Run(() => { if (!host.WaitForExit(18000)) host.Kill(); }); } catch {} }
-  finished = true; http.Dispose(); Close();
+  finished = true; http.Dispose(); Enabled = true; Close();
  }
  /// <summary>
  /// The named mutex in the Local namespace allows one instance per session. WaitOne(0) does not
