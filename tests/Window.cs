@@ -1,6 +1,6 @@
 /*
- * Runs the real Desktop form on its own UI thread, as Main does, and lets a test act on its
- * controls there and wait for what the window shows.
+ * Runs the real Desktop form with Application.Run on a UI thread, as Main does, and lets a test
+ * act on its controls there and wait for what the window shows.
  */
 using System;
 using System.Collections.Concurrent;
