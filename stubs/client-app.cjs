@@ -12,7 +12,9 @@ class Refusal extends Error {
   constructor(status, message) { super(message); this.status = status; }
 }
 
-function createService(data, connectDelayMs = 2000) {
+const CONNECT_DELAY_MS = 2000;
+
+function createService(data) {
   const boxes = data.boxes.map((b) => ({ id: String(b.id), name: String(b.name), holder: null }));
   const paid = new Set();
   const expiries = new Map();
@@ -30,6 +32,9 @@ function createService(data, connectDelayMs = 2000) {
       session.phase = 'ended';
       session.error = 'O tempo deste token terminou.';
     }
+  }
+  function find(id) {
+    return boxes.find((b) => b.id === String(id));
   }
   function refuse(status, message) {
     session.error = message;
@@ -61,12 +66,12 @@ function createService(data, connectDelayMs = 2000) {
     },
     connect(id) {
       expect('ready');
-      const box = boxes.find((b) => b.id === String(id));
+      const box = find(id);
       if (!box) throw refuse(404, 'Box não encontrada.');
       if (box.holder) throw refuse(409, 'Esta box já está em uso. Escolha outra.');
       box.holder = session.token;
       Object.assign(session, { phase: 'connecting', box, stage: 'Preparando a box e o USB remoto…', error: '' });
-      pending = setTimeout(() => { if (session.phase === 'connecting') session.phase = 'connected'; }, connectDelayMs);
+      pending = setTimeout(() => { if (session.phase === 'connecting') session.phase = 'connected'; }, CONNECT_DELAY_MS);
       return { phase: session.phase };
     },
     stop() {
@@ -77,7 +82,7 @@ function createService(data, connectDelayMs = 2000) {
     },
     markPaid(token) { paid.add(String(token)); return {}; },
     reserve(id) {
-      const box = boxes.find((b) => b.id === String(id));
+      const box = find(id);
       if (!box) throw new Refusal(404, 'Box não encontrada.');
       box.holder = box.holder || 'outro cliente';
       return {};
