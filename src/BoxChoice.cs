@@ -1,11 +1,6 @@
 /*
  * Holds a choice's Id and Name; ToString supplies the Name that list controls display.
  */
-#region
-
-
-#endregion
-
 internal class BoxChoice
 {
     #region Fields
