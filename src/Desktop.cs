@@ -46,7 +46,7 @@ class Desktop : Form {
  readonly CheckBox rememberLogin = new TokenCheckBox();
  readonly ComboBox boxes = new ComboBox();
  readonly Label state = new Label(), time = new Label(), message = new Label(), vhHint = new Label();
- readonly Button login = new GlowButton(), connect = new GlowButton(), stop = new GlowButton(), vh = new GlowButton();
+ readonly GlowButton login = new GlowButton(), connect = new GlowButton(), stop = new GlowButton(), vh = new GlowButton();
  readonly Panel credentials = new Panel(), selection = new Panel();
  readonly Label headline = new Label();
  readonly System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer();
@@ -102,7 +102,7 @@ class Desktop : Form {
   rememberLogin.Text = "Lembrar token neste computador"; rememberLogin.SetBounds(0, 103, 520, 31); rememberLogin.Font = new Font("Segoe UI", 12.0f); credentials.Controls.Add(rememberLogin);
   // Login stays disabled until Start finishes, whether it succeeds or fails. As AcceptButton, it
   // also fires on Enter.
-  SetupButton(login, "CONECTAR BOX", 0, 151, 520, credentials); login.Height = 54; login.Font = new Font("Segoe UI Semibold", 14.0f, FontStyle.Bold); ((GlowButton)login).Primary = true; login.Enabled = false; AcceptButton = login;
+  SetupButton(login, "CONECTAR BOX", 0, 151, 520, credentials); login.Height = 54; login.Font = new Font("Segoe UI Semibold", 14.0f, FontStyle.Bold); login.Primary = true; login.Enabled = false; AcceptButton = login;
   // Loading runs before the CheckedChanged handler below is attached, so ticking the box while
   // restoring a token does not trigger that handler's clearing logic.
   LoadRememberedAccess();
@@ -113,7 +113,7 @@ class Desktop : Form {
   // at a time.
   selection.SetBounds(340, 154, 520, 180); selection.Visible = false; Controls.Add(selection);
   AddLabel(selection, "Box disponível", 0, 0); boxes.SetBounds(0, 36, 520, 38); boxes.DropDownStyle = ComboBoxStyle.DropDownList; boxes.BackColor = Color.FromArgb(17,34,53); boxes.ForeColor = Ink; selection.Controls.Add(boxes);
-  SetupButton(connect, "CONECTAR BOX", 0, 104, 520, selection); connect.Height = 58; ((GlowButton)connect).Primary = true;
+  SetupButton(connect, "CONECTAR BOX", 0, 104, 520, selection); connect.Height = 58; connect.Primary = true;
   time.SetBounds(340, 150, 520, 80); time.Font = new Font("Segoe UI", 42.0f, FontStyle.Bold); time.TextAlign = ContentAlignment.MiddleCenter; time.Visible = false; Controls.Add(time);
   SetupButton(stop, "Desconectar e sair", 435, 255, 330, this); stop.Visible = false;
   message.SetBounds(340, 374, 520, 36); message.TextAlign = ContentAlignment.MiddleCenter; message.ForeColor = VisualTheme.Muted; message.Font = new Font("Segoe UI", 10.0f); Controls.Add(message);
@@ -171,16 +171,15 @@ class Desktop : Form {
  void LoadRememberedAccess() {
   try {
    string[] saved = RememberedAccess.Load(AccessFile);
-   if (saved != null) { if (saved[0] == "token") { password.Text = saved[1]; rememberLogin.Checked = true; } }
+   if (saved != null && saved[0] == "token") { password.Text = saved[1]; rememberLogin.Checked = true; }
   } catch { password.Clear(); }
  }
  /// <summary>
- /// u is the record kind and p the token. The token is stored only while the box is ticked and
- /// erased otherwise. Errors are reported and swallowed, so a failed save never aborts SubmitToken.
+ /// The token is stored under its record kind only while the box is ticked and erased otherwise. Errors are reported and swallowed, so a failed save never aborts SubmitToken.
  /// </summary>
- void SaveLogin(string u, string p) {
+ void SaveLogin(string kind, string token) {
   try {
-   if (rememberLogin.Checked) RememberedAccess.Save(AccessFile, u, p); else RememberedAccess.Forget(AccessFile);
+   if (rememberLogin.Checked) RememberedAccess.Save(AccessFile, kind, token); else RememberedAccess.Forget(AccessFile);
    RememberedAccess.Forget(LoginFile);
   } catch { MessageBox.Show(this, "Não foi possível atualizar o token salvo neste computador.", "MiveRex", MessageBoxButtons.OK, MessageBoxIcon.Information); }
  }
@@ -199,8 +198,7 @@ class Desktop : Form {
     string hash = BitConverter.ToString(sha.ComputeHash(source)).Replace("-", "");
     if (hash != "EFC5BD9AFE113BCCE65790C0E2BB0C664F236149CA331CB84ED2172E53973D6D") { message.Text = "O arquivo UMT foi modificado. Abra novamente o aplicativo completo."; return; }
    }
-   ProcessStartInfo psi = new ProcessStartInfo(umt) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(umt) };
-   Process.Start(psi);
+   Process.Start(new ProcessStartInfo(umt) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(umt) });
    message.Text = "UMT Card Manager aberto. Este utilitário gerencia o cartão UMT.";
   } catch (System.ComponentModel.Win32Exception w) { message.Text = w.NativeErrorCode == 1223 ? "Abertura cancelada pelo usuário." : "O Windows não permitiu abrir o UMT Card Manager. Confira a mensagem de proteção."; }
   catch { message.Text = "Não foi possível verificar ou abrir o UMT Card Manager."; }
@@ -218,8 +216,7 @@ class Desktop : Form {
     string hash = BitConverter.ToString(sha.ComputeHash(source)).Replace("-", "");
     if (hash != checksum) { message.Text = "O instalador foi modificado. Abra novamente o aplicativo completo."; return; }
    }
-   ProcessStartInfo psi = new ProcessStartInfo(installer) { UseShellExecute = true, Verb = "runas", WorkingDirectory = Path.GetDirectoryName(installer) };
-   Process.Start(psi);
+   Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true, Verb = "runas", WorkingDirectory = Path.GetDirectoryName(installer) });
    message.Text = "Instalador aberto. Siga as instruções para instalar o driver.";
   } catch (System.ComponentModel.Win32Exception w) { message.Text = w.NativeErrorCode == 1223 ? "Instalação cancelada pelo usuário." : "Não foi possível abrir o instalador do driver."; }
   catch { message.Text = "Não foi possível verificar ou abrir o instalador do driver."; }
@@ -288,7 +285,7 @@ class Desktop : Form {
  /// Accepts only a rooted, existing path whose file name is vhui64.exe or vhui32.exe, ignoring
  /// case. A bare "vhui64.exe" is rejected because it is not rooted.
  /// </summary>
- static bool IsVirtualHere(string p) { return Path.IsPathRooted(p) && File.Exists(p) && (string.Equals(Path.GetFileName(p), "vhui64.exe", StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileName(p), "vhui32.exe", StringComparison.OrdinalIgnoreCase)); }
+ static bool IsVirtualHere(string path) { return Path.IsPathRooted(path) && File.Exists(path) && (string.Equals(Path.GetFileName(path), "vhui64.exe", StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileName(path), "vhui32.exe", StringComparison.OrdinalIgnoreCase)); }
  Label LabelAt(string text, int x, int y, int w, int h) { Label l = new Label { Text = text }; l.SetBounds(x,y,w,h); Controls.Add(l); return l; }
  void AddLabel(Control parent, string text, int x, int y) { Label l = new Label { Text = text }; l.SetBounds(x, y, 245, 25); parent.Controls.Add(l); }
  /// <summary>
