@@ -175,7 +175,8 @@ class Desktop : Form {
   } catch { password.Clear(); }
  }
  /// <summary>
- /// The token is stored under its record kind only while the box is ticked and erased otherwise. Errors are reported and swallowed, so a failed save never aborts SubmitToken.
+ /// The token is stored under its record kind only while the box is ticked and erased otherwise.
+ /// Errors are reported and swallowed, so a failed save never aborts SubmitToken.
  /// </summary>
  void SaveLogin(string kind, string token) {
   try {
